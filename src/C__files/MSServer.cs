@@ -173,6 +173,10 @@ namespace MSViewerDLL
             rendermotion = false;
                 Button switcher =  GameObject.Find("MSSystem/MuscleDrawSwitcher").GetComponent<Button>();
                 Buttons.Add("switcher",switcher);
+                foreach (string b in new[] { "start_record", "start_render", "end_record", "end_render", "full_render", "full_mp4recorder" })
+                    Buttons.Add(b, GameObject.Find("MSSystem/" + b).GetComponent<Button>());
+                muscle_draw_on = GameObject.Find("MSSystem/muscle_draw_on").GetComponent<InputField>();
+                muscle_draw_off = GameObject.Find("MSSystem/muscle_draw_off").GetComponent<InputField>();
 
         }
 

@@ -358,7 +358,7 @@ public class CamControler : MonoBehaviour {
 
     }
 
-    public void GetCamInfo(ref Quaternion rot, ref Vector3 pos){
+    public void GetCamInfo(out Quaternion rot, out Vector3 pos){
 
         rot = transform.rotation;
         pos = transform.position;

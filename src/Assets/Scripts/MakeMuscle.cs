@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using KoKohh.RuntimeSTLExporter.Scripts;
 
 namespace MSViewerDLL
 {

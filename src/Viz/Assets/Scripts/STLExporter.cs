@@ -3,6 +3,8 @@ using System.IO;
 using System.Collections.Generic;
 using UnityEngine;
 
+namespace KoKohh.RuntimeSTLExporter.Scripts;
+
 public class STLExporter : MonoBehaviour
 {
     class PolygonInfo
