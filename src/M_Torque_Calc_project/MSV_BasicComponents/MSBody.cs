@@ -831,17 +831,17 @@ namespace MSViewerDLL
 
         public float GetMuscleTension(byte[] framedata, int id)
         {
-            return BitConverter.ToSingle(framedata, moffset + id * 4);
+            return BitConverter.ToSingle(framedata, moffset + id * 12);
         }
 
         public float GetTendonTension(byte[] framedata, int id)
         {
-            return BitConverter.ToSingle(framedata, toffset + id * 4);
+            return BitConverter.ToSingle(framedata, toffset + id * 12);
         }
 
         public float GetLigamentTension(byte[] framedata, int id)
         {
-            return BitConverter.ToSingle(framedata, loffset + id * 4);
+            return BitConverter.ToSingle(framedata, loffset + id * 12);
         }
 
         public void SetMuscleView(bool flag)
