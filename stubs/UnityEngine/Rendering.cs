@@ -46,8 +46,7 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, object> properties = new Dictionary<string, object>();
-        public Material(Shader shader) { this.shader = shader; name = shader?.name; }
-        public Shader shader { get; }
+        public Material(Shader shader) { name = shader?.name; }
         public Texture mainTexture { get; set; }
         public Color color { get; set; } = Color.white;
         public void SetFloat(string name, float value) => properties[name] = value;
@@ -97,9 +96,8 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public int depth { get; }
         public int antiAliasing { get; set; } = 1;
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public void Release() { }
     }
 

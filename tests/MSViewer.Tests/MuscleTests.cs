@@ -62,11 +62,16 @@ public class MuscleTests
         Viewer.Run("click MSSystem/PageUp", "click MSSystem/PageUp");
         Assert.Equal("2/2", pageText.text);
         Assert.True(page2.activeSelf);
-        Assert.False(GameObject.Find("MSSystem/MuscleSelect/LeftLeg/Page1") != null);
-        // the synchro sender takes the area: it shows LeftLeg again from where it was
+        Assert.Null(GameObject.Find("MSSystem/MuscleSelect/LeftLeg/Page1"));
+        // the area buttons' synchro sender takes the area, and shows it again
+        var current = Viewer.Find<AreaNameSender>("MSSystem/current_area");
+        Assert.Equal("LeftLeg", Viewer.Get<string>(current, "area_name"));
         Viewer.Run("click MSSystem/RightLegTab", "click MSSystem/current_area");
+        Assert.Equal("RightLeg", Viewer.Get<string>(current, "area_name"));
         Assert.Equal("1/2", pageText.text);
-        Viewer.Run("click MSSystem/LeftLegTab", "click MSSystem/PageDown", "click MSSystem/PageDown");
+        Viewer.Run("click MSSystem/LeftLegTab");
+        Assert.Equal("2/2", pageText.text);
+        Viewer.Run("click MSSystem/PageDown", "click MSSystem/PageDown");
         Assert.Equal("1/2", pageText.text);
         Assert.False(page2.activeSelf);
 
