@@ -1,5 +1,6 @@
 // The example that plays Unity's part: `dotnet run --project example -- MOTION.umsa [fps]`. Test.Start reads the
 // command line itself, as the Unity player's. One frame a line of standard input, until Application.Quit or its end.
+// With `TRC [LINKS] [fps]` (a .trc file first) it builds the TRC marker scene instead.
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -11,10 +12,11 @@ public static class Program
     static string ThisFile([CallerFilePath] string file = "") => file;
     public static string RepoRoot => Path.GetDirectoryName(Path.GetDirectoryName(ThisFile()));
 
-    public static void Main()
+    public static void Main(string[] args)
     {
         Application.dataPath = Path.Combine(RepoRoot, "src", "Viz", "Assets");
-        Scene.Build();
+        if (args.Length > 0 && args[0].EndsWith(".trc", StringComparison.OrdinalIgnoreCase)) Scene.BuildTrc(args);
+        else Scene.Build();
         Run(Console.In);
     }
 

@@ -172,4 +172,18 @@ public class Scene
         Button("GrafanaPanel", ui, grafana.AddPanelSample);
         return s;
     }
+
+    /// <summary>The TRC marker scene, from the example's command line: TRC [LINKS] [fps]. A sphere prefab and one TRCViewer.</summary>
+    public static TRCViewer BuildTrc(params string[] args)
+    {
+        var sphere = new GameObject("Sphere");
+        sphere.AddComponent<MeshRenderer>();
+        var viewer = new GameObject("TRCViewer").AddComponent<TRCViewer>();
+        viewer.sphereprefab = sphere;
+        viewer.trcfile = args[0];
+        viewer.linedraw = args.Length > 1 && !int.TryParse(args[1], out _);
+        if (viewer.linedraw) viewer.trcconf = args[1];
+        viewer.fps = int.TryParse(args[^1], out int fps) ? fps : 60;
+        return viewer;
+    }
 }

@@ -10,7 +10,7 @@ public class TrcTests
 
     static Vector3 Unity(float[] mm) => new Vector3(-mm[1], mm[2], mm[0]) * 0.001f;
 
-    static TRCViewer Play(bool baseFix)
+    static TRCViewer Play(bool baseFix, bool linedraw)
     {
         PlayerLoop.Reset();
         var dir = Directory.CreateTempSubdirectory("trc").FullName;
@@ -26,14 +26,8 @@ public class TrcTests
         File.WriteAllLines(Path.Combine(dir, "walk.trc"), rows);
         File.WriteAllLines(Path.Combine(dir, "walk.conf"), new[] { "links", "child\tparent", "Head\tHand", "Hand\tFoot" });
 
-        var sphere = new GameObject("Sphere");
-        sphere.AddComponent<MeshRenderer>();
-        var viewer = new GameObject("Subject").AddComponent<TRCViewer>();
-        viewer.trcfile = Path.Combine(dir, "walk.trc");
-        viewer.trcconf = Path.Combine(dir, "walk.conf");
-        viewer.sphereprefab = sphere;
-        viewer.fps = 120;
-        viewer.linedraw = true;
+        string trc = Path.Combine(dir, "walk.trc"), links = Path.Combine(dir, "walk.conf");
+        var viewer = linedraw ? Scene.BuildTrc(trc, links, "120") : Scene.BuildTrc(trc, "120");
         viewer.base_fix = baseFix;
         Scene.Serialize(viewer, "sphereColor", Color.green);
         PlayerLoop.Frame();
@@ -44,20 +38,21 @@ public class TrcTests
         baseFix ? Unity(Marker(f, m)) - Unity(Marker(f, 0)) + new Vector3(0, 1, 0) : Unity(Marker(f, m));
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void SpheresFollowTheMarkersAndLoop(bool baseFix)
+    [InlineData(true, true)]
+    [InlineData(false, false)]
+    public void SpheresFollowTheMarkersAndLoop(bool baseFix, bool linedraw)
     {
-        var viewer = Play(baseFix);
-        Assert.Equal(4, viewer.fnum);
-        Assert.Equal(new[] { "Head_Subject", "Hand_Subject", "Foot_Subject" }, viewer.links.Select(l => l.name));
+        var viewer = Play(baseFix, linedraw);
+        Assert.Equal((4, linedraw), (viewer.fnum, viewer.linedraw));
+        Assert.Equal(new[] { "Head_TRCViewer", "Hand_TRCViewer", "Foot_TRCViewer" }, viewer.links.Select(l => l.name));
         Assert.Equal(Color.green, viewer.links[2].GetComponent<Renderer>().material.color);
         for (int m = 0; m < 3; m++) Viewer.Near(Expected(0, m, baseFix), viewer.links[m].transform.position);
         for (int i = 0; i < 5; i++) PlayerLoop.Frame();    // frames 1, 2, 3, then 0 and 1 again
         for (int m = 0; m < 3; m++) Viewer.Near(Expected(1, m, baseFix), viewer.links[m].transform.position);
 
         var lines = Viewer.Get<System.Collections.Generic.List<LineRenderer>>(viewer, "lrs");
-        Assert.Equal(2, lines.Count);
+        Assert.Equal(linedraw ? 2 : 0, lines.Count);
+        if (!linedraw) return;
         Viewer.Near(Expected(1, 0, baseFix), lines[0].GetPosition(0));
         Viewer.Near(Expected(1, 1, baseFix), lines[0].GetPosition(1));
         Viewer.Near(Expected(1, 2, baseFix), lines[1].GetPosition(1));
