@@ -208,7 +208,7 @@ namespace MSViewerDLL
             subobj.transform.rotation = rotFixer;
 
             string conf_path = Application.streamingAssetsPath + "/xml/muscle_area_conf.xml";
-            MakeMuscleSelectUI(conf_path);
+            if (subnum == 0) MakeMuscleSelectUI(conf_path);
 
             string dofpath = Application.streamingAssetsPath + "/xml/DOF-database3_ENCODED.csv";
             temp_msb.LoadDOFConfigFile(dofpath);
@@ -622,8 +622,8 @@ namespace MSViewerDLL
                 if(frame==endframe){fullrender = false;
                     Buttons["start_record"].interactable = true;
                     Buttons["start_render"].interactable = true;
-                    Buttons["end_record"].interactable = true;
-                    Buttons["end_render"].interactable = true;
+                    Buttons["end_record"].interactable = false;
+                    Buttons["end_render"].interactable = false;
                     Buttons["full_render"].interactable = true;
                     Buttons["full_mp4recorder"].interactable = true;
                     cam.SetRenderMode(false);
@@ -637,8 +637,8 @@ namespace MSViewerDLL
                 if(frame==endframe){mp4record = false;
                     Buttons["start_record"].interactable = true;
                     Buttons["start_render"].interactable = true;
-                    Buttons["end_record"].interactable = true;
-                    Buttons["end_render"].interactable = true;
+                    Buttons["end_record"].interactable = false;
+                    Buttons["end_render"].interactable = false;
                     Buttons["full_render"].interactable = true;
                     Buttons["full_mp4recorder"].interactable = true;
                     cam.SetRenderMode(false);
@@ -676,6 +676,7 @@ namespace MSViewerDLL
         }
 
         void TargetUpdate(int _frame){
+            if (camTarget == null || msbs.Count == 0) return;
             Vector3 mid = new Vector3(0,0,0);
             foreach(MSBody msb in msbs){
                 Vector3 pos = msb.GetRootPos(_frame);

@@ -23,9 +23,11 @@ public class BodyTests
     {
         var scene = Viewer.StartSample();
         Viewer.Run("Space", "type LinkFKSlider/InputField RightKnee", "set LinkFKSlider/Slider 0.5");
-        var q = scene.Link("RightKnee").rotation;
+        // the angle turns the joint against its parent, which the body's rotation turns too
+        var q = scene.Link("RightKnee").localRotation;
         Viewer.Near(new Vector3(Mathf.Sin(0.25f), 0, 0), new Vector3(q.x, q.y, q.z));
         Assert.Equal(Mathf.Cos(0.25f), q.w, 4);
+        Assert.Equal(scene.Link("RightHip").rotation * q, scene.Link("RightKnee").rotation);
 
         var hip = scene.Link("RightHip").localRotation;
         Viewer.Run("type LinkFKSlider/InputField RightHip", "set LinkFKSlider/Slider 1", "type LinkFKSlider/InputField Nope", "");

@@ -48,5 +48,11 @@ public class BuildTests
         // z up: the muscle runs along y, written as z; every vertex lies within its width of the path
         Assert.All(vertices, v => Assert.InRange(v.z, -0.1f, 2.1f));
         Assert.All(vertices, v => Assert.True(Mathf.Abs(v.y) < 0.06f, v.ToString()));
+
+        // the joint at the end: its rings keep within the width of the end, and its faces join neighbouring ring points
+        var end = new Vector3(0.2f, 0, 2);
+        var joint = Enumerable.Range(0, facets).Select(f => vertices.GetRange(3 * f, 3)).Where(f => f.All(v => (v - end).magnitude < 0.08f)).ToList();
+        Assert.All(joint.SelectMany(f => f), v => Assert.True((v - end).magnitude < 0.0501f, v.ToString()));
+        Assert.All(joint, f => Assert.True(new[] { f[0] - f[1], f[1] - f[2], f[2] - f[0] }.Max(e => e.magnitude) < 0.075f));
     }
 }

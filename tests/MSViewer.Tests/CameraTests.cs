@@ -70,6 +70,14 @@ public class CameraTests
         Assert.Equal((scene.cam.transform.position - target.position).magnitude, distance, 3);
         Viewer.Run("W");
         Assert.Equal(distance - Step, Viewer.Get<float>(scene.cam, "distance2target"), 4);
+
+        // scrolled in past the target, the camera stays in front of it, looking at it
+        for (int i = 0; i < 8; i++) Wheel(0.1f);
+        Viewer.Run("Space");    // the motion paused, the target still
+        for (int i = 0; i < 300; i++) PlayerLoop.Frame();
+        var toTarget = target.position - scene.cam.transform.position;
+        Assert.True(toTarget.magnitude > 0.08f, toTarget.ToString());
+        Assert.True(Vector3.Dot(toTarget.normalized, scene.cam.transform.forward) > 0.9f, scene.cam.transform.forward.ToString());
     }
 
     [Fact]

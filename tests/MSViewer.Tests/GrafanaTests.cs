@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -20,8 +21,7 @@ public class GrafanaTests
         return communicator;
     }
 
-    [Fact]
-    public void AddPanelSampleAddsAPanelToTheDashboard()
+    static string GrafanaCopy()
     {
         var grafana = Directory.CreateTempSubdirectory("grafana").FullName;
         var source = Path.Combine(Program.RepoRoot, "stubs", "grafana");
@@ -31,6 +31,13 @@ public class GrafanaTests
             Directory.CreateDirectory(Path.GetDirectoryName(to));
             File.Copy(file, to);
         }
+        return grafana;
+    }
+
+    [Fact]
+    public void AddPanelSampleAddsAPanelToTheDashboard()
+    {
+        var grafana = GrafanaCopy();
         var communicator = Started(grafana);
         var log = Viewer.Log(() => { communicator.AddPanelSample(); communicator.AddPanelSample(); });
         Assert.Contains("grafana:added panel 2 \"Panel2\" to dashboard dsb_test02", log);
@@ -45,5 +52,17 @@ public class GrafanaTests
         var log = Viewer.Log(communicator.AddPanelSample);
         var errors = log.Split("grafana:")[2];
         Assert.Contains("gfnpy.exe", errors);
+    }
+
+    [Fact]
+    public async Task OutputLargerThanThePipeIsReadWhole()
+    {
+        var grafana = GrafanaCopy();
+        var tool = Path.Combine(grafana, "env", "Scripts", "gfnpy.exe");
+        File.WriteAllText(tool, "#!/bin/sh\nhead -c 300000 /dev/zero | tr '\\0' x\nhead -c 300000 /dev/zero | tr '\\0' y >&2\n");
+        var communicator = Started(grafana);
+        var log = await Task.Run(() => Viewer.Log(communicator.AddPanelSample)).WaitAsync(TimeSpan.FromSeconds(60));
+        Assert.Contains("grafana:" + new string('x', 300000), log);
+        Assert.Contains("grafana:" + new string('y', 300000), log);
     }
 }

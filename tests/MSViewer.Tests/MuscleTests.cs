@@ -35,6 +35,8 @@ public class MuscleTests
         float power = BitConverter.ToSingle(data, moffset + 12 + 8);
         Assert.Equal(800, max);
         Assert.Equal(Mathf.Abs(15 * force / max), Uv2(scene, "R_Mus_Iliacus"), 4);
+        Assert.Equal(force, Muscles(scene).GetMuscleTension(1));
+        Assert.Equal(force, Muscles(scene).GetMuscleTension("R_Mus_Iliacus"));
 
         var label = Viewer.Find<Button>("MSSystem/MuscleDrawSwitcher").GetComponentInChildren<Text>();
         Viewer.Run("click MSSystem/MuscleDrawSwitcher", "");
@@ -80,6 +82,13 @@ public class MuscleTests
         Assert.True(Drawn(scene, "R_Mus_Iliacus"));
         Viewer.Run("click MSSystem/MuscleSelect/LeftLeg/Page1/L_Mus_Iliacus", "");
         Assert.True(Drawn(scene, "L_Mus_Iliacus"));
+
+        // a second subject shares the pages
+        scene.server.SetUpMSBodyBeforeLoadMotion();
+        scene.server.LoadBinaryMotion(Viewer.Sample);
+        scene.server.SetUpMSBodyAfterLoadMotion();
+        scene.server.FinishSetUp();
+        Assert.Equal(new[] { "Page1", "Page2" }, GameObject.Find("MSSystem/MuscleSelect/LeftLeg").transform.Cast<Transform>().Select(t => t.name));
     }
 
     [Fact]

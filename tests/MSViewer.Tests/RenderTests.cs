@@ -70,7 +70,7 @@ public class RenderTests
         Assert.Equal(Enumerable.Range(0, 48).Select(i => $"{i:0000}.png"), Images());
         Assert.Equal((64, 32), PngSize("images/0047.png"));
         Assert.False(scene.server.GetRenderFlag());
-        Assert.Equal(new[] { true, true, true, true, true, true }, Interactable());
+        Assert.Equal(new[] { true, true, false, false, true, true }, Interactable());
     }
 
     [Fact]
@@ -112,7 +112,11 @@ public class RenderTests
     public void StlExportWritesEveryMuscleAtTheCurrentFrame()
     {
         var scene = Viewer.StartSample();
-        Viewer.Run("", "", "", "", "Space", "click MSSystem/WriteSTL");
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();   // a locale that writes 0,5 for 0.5
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo.CurrentCulture = comma;
+        try { Viewer.Run("", "", "", "", "Space", "click MSSystem/WriteSTL"); }
+        finally { CultureInfo.CurrentCulture = CultureInfo.InvariantCulture; }
         var lines = File.ReadAllLines($"sample_{scene.test.nowframe}.stl");
         var vertices = lines.Where(l => l.StartsWith("vertex ")).Select(l => l.Split(' ').Skip(1).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray())
             .Select(v => new Vector3(v[0], v[2], v[1])).ToList();   // z up in the file

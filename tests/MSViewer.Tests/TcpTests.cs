@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 public class TcpTests
@@ -25,6 +26,15 @@ public class TcpTests
         Assert.False(body.ProcTCPData());
         peer.GetStream().Write(frame);
         var clock = Stopwatch.StartNew();
+        while (!body.ProcTCPData()) Assert.True(clock.ElapsedMilliseconds < 5000, "no frame received");
+        Assert.True(body.ImportReceivedAnm());
+        Assert.Equal(knee, scene.Link("RightKnee").localRotation);
+        Assert.Equal(root, scene.Link("Pelvis").localPosition);
+
+        // a frame that arrives in two packets is taken whole
+        scene.server.SetFrame(0);
+        peer.GetStream().Write(frame, 0, 10);
+        _ = Task.Delay(300).ContinueWith(_ => peer.GetStream().Write(frame, 10, frame.Length - 10));
         while (!body.ProcTCPData()) Assert.True(clock.ElapsedMilliseconds < 5000, "no frame received");
         Assert.True(body.ImportReceivedAnm());
         Assert.Equal(knee, scene.Link("RightKnee").localRotation);

@@ -22,7 +22,8 @@ public class TrcTests
             "Frame#\tTime\tHead\t\t\tHand\t\t\tFoot",
             "\t\tX1\tY1\tZ1\tX2\tY2\tZ2\tX3\tY3\tZ3",
             "",
-        }.Concat(Enumerable.Range(0, 4).Select(f => $"{f + 1}\t{f / 120.0}\t" + string.Join("\t", Enumerable.Range(0, 3).SelectMany(m => Marker(f, m)))));
+        }.Concat(Enumerable.Range(0, 4).Select(f => $"{f + 1}\t{f / 120.0}\t" + string.Join("\t", Enumerable.Range(0, 3).SelectMany(m =>
+            f == 3 && m == 2 ? new[] { "", "", "" } : Marker(f, m).Select(v => v.ToString())))));   // the foot untracked in the last frame
         File.WriteAllLines(Path.Combine(dir, "walk.trc"), rows);
         File.WriteAllLines(Path.Combine(dir, "walk.conf"), new[] { "links", "child\tparent", "Head\tHand", "Hand\tFoot" });
 

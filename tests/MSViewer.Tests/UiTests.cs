@@ -63,5 +63,14 @@ public class UiTests
         Assert.False(label.activeSelf);
         Viewer.Run("M", "");
         Assert.True(label.activeSelf);
+
+        // with no target object it shows and hides what it holds, and keeps following the button
+        var held = new GameObject("Dot");
+        held.transform.SetParent(sync.transform, false);
+        Scene.Serialize(sync, "target_object", null);
+        Viewer.Run("Escape", "");
+        Assert.False(held.activeInHierarchy);
+        Viewer.Run("M", "");
+        Assert.True(held.activeInHierarchy);
     }
 }

@@ -248,6 +248,10 @@ public class CamControler : MonoBehaviour {
         if (constant_pos||!trackmode) {
             _camTransform.position += _camTransform.forward * 3 * deltaScroll;
             distance2target -= deltaScroll * 3f * mouse_gain;
+
+            if( distance2target <= 0.1f) {
+                distance2target = 0.1f;
+            }
         }
         /* free mode */
         else {
@@ -299,6 +303,9 @@ public class CamControler : MonoBehaviour {
             }
             if (Input.GetKey (KeyCode.S)){
                 distance2target += (_camTransform.forward * Time.deltaTime * _positionStep).magnitude;
+            }
+            if( distance2target <= 0.1f) {
+                distance2target = 0.1f;
             }
         }
         

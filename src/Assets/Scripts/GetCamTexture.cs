@@ -53,9 +53,10 @@ public class GetCamTexture : MonoBehaviour {
         bitdepth = _depth;
 
         rT.Release ();
+        Destroy (rT);
 
         rT = new RenderTexture(width,height, bitdepth);
-        rT.antiAliasing = 3;
+        rT.antiAliasing = 8;
 
     }
 

@@ -51,14 +51,15 @@ public class GrafanaCommunicator : MonoBehaviour
             }
         );
        
-        p.WaitForExit();
+        var err = p.StandardError.ReadToEndAsync();
 
         //get output
         string msg = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
         msg = msg.Replace("\r\r\n", "\n");
         UnityEngine.Debug.Log ("grafana:" + msg);
 
-        msg = p.StandardError.ReadToEnd();
+        msg = err.Result;
         msg = msg.Replace("\r\r\n", "\n");
         UnityEngine.Debug.Log ("grafana:" + msg);
 

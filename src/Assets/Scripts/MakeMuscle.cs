@@ -91,12 +91,12 @@ public class MakeMuscle : MonoBehaviour {
         materials = new List<Material>();
         vcount = 0;
         end_width = 0.003f;
+        tag = "MusclePolygon";
         if(loadflag) {
             return;
         }
         loadflag = true;
         muscle_tex = new Texture2D(512,4);
-        tag = "MusclePolygon";
     }
 
     public void AddMuscle_1 (List<Transform> _points, string _name) {
@@ -397,10 +397,10 @@ public class MakeMuscle : MonoBehaviour {
     }
 
     public float GetMuscleTension(int index) {
-        return mps[index].ColorCode;
+        return mps[index].force;
     }
     public float GetMuscleTension(string mname) {
-        return mps.Find(mp => mp.name == mname).ColorCode;
+        return mps.Find(mp => mp.name == mname).force;
     }
 
     public int GetMuscleID(string name) {
@@ -553,7 +553,7 @@ public class MakeMuscle : MonoBehaviour {
             else {
                 Vector3 d1 = (-l-m).normalized;
                 Vector3 d3 = Vector3.Cross(l,m).normalized;
-                AddRoundJoint(stl_exporter, p1, width, dir1, dir2, d1, d1, div_round, rate);
+                AddRoundJoint(stl_exporter, p1, width, dir1, dir2, d1, d3, div_round, rate);
                 UnitVec uvec2 = UnitVec.CalcUnitVec(p2,p1);
                 AddRoundJoint(stl_exporter, p1, width, d1, d3, uvec2.u0, uvec2.u1, div_round, rate);
             }
@@ -589,7 +589,7 @@ public class MakeMuscle : MonoBehaviour {
         strip.Add(start0);
         strip.Add(start1);
         for(int i = 1; i < div_round; i++) {
-            int v1 = GetLoopID(id2+i,div_round);
+            int v1 = GetLoopID(id1+i,div_round);
             AddStripPolygon(stl_exporter, strip, center + width * RoundDir(u,u2,v1*rate));
             v1 = GetLoopID(id2+plus_flg*i,div_round);
             AddStripPolygon(stl_exporter, strip, center + width * RoundDir(v3,v4,v1*rate));

@@ -330,7 +330,7 @@ namespace MSViewerDLL
 
             if (linkIndex == -1)
             {
-                return -returnValue;
+                return returnValue;
             }
 
             var link = links[linkIndex];
@@ -356,7 +356,7 @@ namespace MSViewerDLL
 
             if (linkIndex == -1)
             {
-                return -returnValue;
+                return returnValue;
             }
 
             var link = links[linkIndex];
@@ -716,7 +716,7 @@ namespace MSViewerDLL
             }
 
             links.Add(link);
-            parentID = links.Count;
+            parentID = links.Count - 1;
             //子XMLファイル(階層構造が終わるまでインスタンス化を続ける)
             foreach (XElement grandchild in child.Elements("Joint"))
             {
@@ -898,7 +898,7 @@ namespace MSViewerDLL
             }
             float[] angles = new float[1];
             angles[0] = angle;
-            links[linkIndex].obj.transform.rotation = GetQuatFromAngle(links[linkIndex].jtype, links[linkIndex].initialAngle, angles);
+            links[linkIndex].obj.transform.localRotation = GetQuatFromAngle(links[linkIndex].jtype, links[linkIndex].initialAngle, angles);
             elements.UpdateMuscles();
             elements.UpdateTendons();
         }
@@ -940,6 +940,7 @@ namespace MSViewerDLL
                     c += 4;
                 }
                 linkobj.currentAngle = angle;
+                links[linkobjsid] = linkobj;
                 var tmp_ra = jrs.Find(jr => jr.name == link.name).ra;
                 Quaternion ratmp = GetQuatFromAngle(jtype, tmp_ra, angle);
                 link.transform.localRotation = ratmp;
@@ -1015,7 +1016,9 @@ namespace MSViewerDLL
             if (connect && ns.DataAvailable)
             {
                 byte[] buffer = new byte[blength];
-                ns.Read(buffer, 0, blength); // データの受信
+                int read = 0, n;
+                while (read < blength && (n = ns.Read(buffer, read, blength - read)) > 0) read += n; // データの受信
+                if (read < blength) return false;
                 receivedAnm = buffer;
                 return true;
             }

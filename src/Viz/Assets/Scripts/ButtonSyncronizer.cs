@@ -57,14 +57,14 @@ public class ButtonSyncronizer : MonoBehaviour
       }
     }
 
-    // Change own object if specified object is not set.
+    // Change own object's children if specified object is not set (own object stays active to keep listening).
     if (target_object)
     {
       target_object.SetActive(flag);
     }
     else
     {
-      gameObject.SetActive(flag);
+      foreach (Transform child in transform) { child.gameObject.SetActive(flag); }
     }
   }
 }

@@ -118,21 +118,21 @@ public class STLExporter : MonoBehaviour
         {
             if (zup)
             {
-                sw.WriteLine($"facet normal {p.norm.x} {p.norm.z} {p.norm.y}");
+                sw.WriteLine(FormattableString.Invariant($"facet normal {p.norm.x} {p.norm.z} {p.norm.y}"));
                 sw.WriteLine("outer loop");
-                sw.WriteLine($"vertex {p.pos0.x} {p.pos0.z} {p.pos0.y}");
-                sw.WriteLine($"vertex {p.pos1.x} {p.pos1.z} {p.pos1.y}");
-                sw.WriteLine($"vertex {p.pos2.x} {p.pos2.z} {p.pos2.y}");
+                sw.WriteLine(FormattableString.Invariant($"vertex {p.pos0.x} {p.pos0.z} {p.pos0.y}"));
+                sw.WriteLine(FormattableString.Invariant($"vertex {p.pos1.x} {p.pos1.z} {p.pos1.y}"));
+                sw.WriteLine(FormattableString.Invariant($"vertex {p.pos2.x} {p.pos2.z} {p.pos2.y}"));
                 sw.WriteLine("endloop");
                 sw.WriteLine("endfacet");
             }
             else
             {
-                sw.WriteLine($"facet normal {p.norm.x} {p.norm.y} {p.norm.z}");
+                sw.WriteLine(FormattableString.Invariant($"facet normal {p.norm.x} {p.norm.y} {p.norm.z}"));
                 sw.WriteLine("outer loop");
-                sw.WriteLine($"vertex {p.pos0.x} {p.pos0.y} {p.pos0.z}");
-                sw.WriteLine($"vertex {p.pos1.x} {p.pos1.y} {p.pos1.z}");
-                sw.WriteLine($"vertex {p.pos2.x} {p.pos2.y} {p.pos2.z}");
+                sw.WriteLine(FormattableString.Invariant($"vertex {p.pos0.x} {p.pos0.y} {p.pos0.z}"));
+                sw.WriteLine(FormattableString.Invariant($"vertex {p.pos1.x} {p.pos1.y} {p.pos1.z}"));
+                sw.WriteLine(FormattableString.Invariant($"vertex {p.pos2.x} {p.pos2.y} {p.pos2.z}"));
                 sw.WriteLine("endloop");
                 sw.WriteLine("endfacet");
             }

@@ -37,7 +37,7 @@ public class TRCViewer : MonoBehaviour
     // Start is called before the first frame update
     void Start()
     {
-        StreamReader sr = new StreamReader(trcfile);
+        using StreamReader sr = new StreamReader(trcfile);
 
         sphereprefab.name = "sphere";
         temp_prefab = Instantiate(sphereprefab) as GameObject;
@@ -80,7 +80,7 @@ public class TRCViewer : MonoBehaviour
 
                 if(rownum >= 6 && (ind >=2 && ind <=lnum*3+1)){
                     int target = (ind - 2) % 3;
-                    float f_d = Convert.ToSingle(d);
+                    float f_d = d == "" ? 0 : Convert.ToSingle(d);
                     f_d *= 0.001f;
                     switch (target)
                         {
@@ -109,7 +109,7 @@ public class TRCViewer : MonoBehaviour
 
             Debug.Log("Start line draw");
             //read trc linkconf file and make linp
-            StreamReader sr2 = new StreamReader(trcconf);
+            using StreamReader sr2 = new StreamReader(trcconf);
 
             sr2.ReadLine(); sr2.ReadLine();
 

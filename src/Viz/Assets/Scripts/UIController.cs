@@ -33,7 +33,7 @@ public class UIController : MonoBehaviour
         {
             this.UIObject.SetActive(false);
         }
-        if (!this.UIObject.activeSelf && this.open_key != KeyCode.None && Input.GetKeyDown(this.open_key))
+        else if (!this.UIObject.activeSelf && this.open_key != KeyCode.None && Input.GetKeyDown(this.open_key))
         {
             this.UIObject.SetActive(true);
         }
