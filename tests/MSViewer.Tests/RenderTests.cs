@@ -114,9 +114,10 @@ public class RenderTests
         var scene = Viewer.StartSample();
         var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();   // a locale that writes 0,5 for 0.5
         comma.NumberFormat.NumberDecimalSeparator = ",";
+        var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = comma;
         try { Viewer.Run("", "", "", "", "Space", "click MSSystem/WriteSTL"); }
-        finally { CultureInfo.CurrentCulture = CultureInfo.InvariantCulture; }
+        finally { CultureInfo.CurrentCulture = culture; }
         var lines = File.ReadAllLines($"sample_{scene.test.nowframe}.stl");
         var vertices = lines.Where(l => l.StartsWith("vertex ")).Select(l => l.Split(' ').Skip(1).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray())
             .Select(v => new Vector3(v[0], v[2], v[1])).ToList();   // z up in the file
