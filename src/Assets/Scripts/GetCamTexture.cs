@@ -15,7 +15,7 @@ public class GetCamTexture : MonoBehaviour {
 
         maincam = GetComponent<Camera>();
 
-        rT = new RenderTexture(width,height,24);
+        rT = new RenderTexture(width,height,bitdepth);
         rT.antiAliasing = 8;
 
     }

@@ -146,7 +146,7 @@ public class MakeMuscle : MonoBehaviour {
             }
             vertices.Add(new Vector3(0,0,divnum));
             uv2.Add(u1);
-            uv.Add(new Vector2((float)2,0));           
+            uv.Add(new Vector2(2,0));           
             vcount += divnum+1;     
         }
         mps.Add(now_mp);

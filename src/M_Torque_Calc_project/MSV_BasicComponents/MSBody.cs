@@ -632,12 +632,9 @@ namespace MSViewerDLL
 
         GameObject InstantiateXML(XElement child, GameObject Parent, Vector3 parentScale, int parentID)
         {
-            //タグ内の名前を抜き出す
-            _ = child.Attribute("name").Value;
             string[] pos = (child.Attribute("relposition") ?? new XAttribute("relposition", "0 0 0")).Value.Split(' ');
             string[] rot = (child.Attribute("relattitude") ?? new XAttribute("relattitude", "1 0 0 0 1 0 0 0 1")).Value.Split(' ');
             float[] ra = new float[] { float.Parse(rot[0]), float.Parse(rot[1]), float.Parse(rot[2]), float.Parse(rot[3]), float.Parse(rot[4]), float.Parse(rot[5]), float.Parse(rot[6]), float.Parse(rot[7]), float.Parse(rot[8]) };
-            float[] ra_tr = new float[] { ra[0], ra[1], ra[2], ra[3], ra[4], ra[5], ra[6], ra[7], ra[8] };
             GameObject linkobj = null;
             GameObject parentobj = null;
             //リンクオブジェクトをインスタンス化
@@ -653,7 +650,7 @@ namespace MSViewerDLL
             //名前をつけて親のコンポーネントとしてpushback
             parentobj.name = child.Attribute("name").Value;
             parentobj.transform.localPosition = new Vector3(-float.Parse(pos[0]), float.Parse(pos[1]), float.Parse(pos[2]));
-            Quaternion link_ra = Getquatfromrotmat_trans(ra_tr);
+            Quaternion link_ra = Getquatfromrotmat_trans(ra);
             parentobj.transform.localRotation = link_ra;
             //它にアタッチされている関節を可動ならばmovablelinkに入れる
             var tmp_jt = child.Attribute("jointtype").Value;

@@ -682,7 +682,7 @@ namespace MSViewerDLL
                 Vector3 pos = msb.GetRootPos(_frame);
                 mid+=pos;
             }
-            mid/=(float)msbs.Count;
+            mid/=msbs.Count;
             camTarget.position = rotFixer*mid;//まわしてやる
         }
 

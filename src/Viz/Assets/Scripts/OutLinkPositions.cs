@@ -36,8 +36,7 @@ public class OutLinkPositions : MonoBehaviour
 
         foreach ((string, Vector3) tuple in link_positions)
         {
-            (string, Vector3) t = tuple;
-            outstr += String.Format("{0}\t{1}\t{2}\t{3}\n", t.Item1, t.Item2.x, t.Item2.y, t.Item2.z);
+            outstr += String.Format("{0}\t{1}\t{2}\t{3}\n", tuple.Item1, tuple.Item2.x, tuple.Item2.y, tuple.Item2.z);
         }
 
         Debug.Log(outstr);
